@@ -65,6 +65,8 @@ namespace RDCShell
                 Trace.WriteLine("before run main form");
                 Application.Run(new mainForm(opt));
                 Trace.WriteLine("after run main form");
+                // Close flushes the log before the process ends.
+                Trace.Close();
             }
             catch (Exception e)
             {

@@ -77,13 +77,17 @@ namespace RDCShell
             return list;
         }
 
+        /// <summary>
+        /// Returns null for null or empty input, else the non-empty ';'-separated device instance ids,
+        /// unchanged.
+        /// </summary>
         public ArrayList parse_devices(string tmp)
         {
             if (String.IsNullOrEmpty(tmp))
             {
                 return null;
             }
-            return null;
+            return new ArrayList(tmp.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         /// <summary>

@@ -127,6 +127,27 @@ namespace RDCShell.Tests
         }
 
         [Fact]
+        public void parse_drivers_and_devices_drop_empty_entries()
+        {
+            Settings opt = new Settings();
+            Assert.Null(opt.parse_drivers(""));
+            Assert.Equal(new[] { "C:", "E:" }, opt.parse_drivers("c:;;e:\\x;abc").ToArray());
+            Assert.Null(opt.parse_devices(null));
+            Assert.Equal(new[] { "USB\\VID_1", "*" }, opt.parse_devices("USB\\VID_1;;*").ToArray());
+        }
+
+        [Fact]
+        public void program_run_logs_the_whole_run_and_exits_0_when_the_host_closes()
+        {
+            Process program = start_program("full address", address, "username", "s:u", "password", "s:p");
+            Assert.True(host.Server.Poll(20000000, SelectMode.SelectRead));
+            host.AcceptSocket().Close();
+            Assert.True(program.WaitForExit(30000));
+            Assert.Equal(0, program.ExitCode);
+            Assert.EndsWith("after run main form", File.ReadAllText(log).TrimEnd());
+        }
+
+        [Fact]
         public void program_with_a_bad_number_exits_1_after_deleting_a_large_log()
         {
             File.WriteAllText(log, new string('x', 1024 * 200 + 1));
