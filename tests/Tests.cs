@@ -47,11 +47,11 @@ namespace RDCShell.Tests
             return form;
         }
 
-        // Closes every open form, message boxes too, while a call that shows one runs.
+        // Closes the message boxes that a call shows, leaving mainForm to close itself.
         static System.Windows.Forms.Timer close_dialogs()
         {
             System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 300 };
-            timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
+            timer.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => !(f is mainForm)).ToList().ForEach(f => f.Close());
             timer.Start();
             return timer;
         }
