@@ -20,10 +20,10 @@ namespace RDCShell
                 logFile = Path.GetTempPath() + LOG_FILE;
                 if (File.Exists(logFile))
                 {
-                    FileInfo _f = new FileInfo(logFile);
-                    if (_f.Length > (1024 * 200))
+                    FileInfo info = new FileInfo(logFile);
+                    if (info.Length > (1024 * 200))
                     {
-                        _f.Delete();
+                        info.Delete();
                     }
                 }
             }
@@ -36,8 +36,7 @@ namespace RDCShell
             }
             if (logFile != null)
             {
-                TextWriterTraceListener _Listener = new TextWriterTraceListener(logFile);
-                Trace.Listeners.Add(_Listener);
+                Trace.Listeners.Add(new TextWriterTraceListener(logFile));
             }
         }
 
