@@ -40,11 +40,11 @@ namespace RDCShell
         /// Returns the character before the last colon plus the colon, upper-cased: "d:\data" gives
         /// "D:". Returns null if there is no colon or it is the first character.
         /// </summary>
-        public string extract_driver_number(string tmp)
+        public string extract_driver_number(string path)
         {
-            int i = tmp.LastIndexOf(':');
+            int i = path.LastIndexOf(':');
             if (i > 0) {
-                return tmp.Substring(i - 1, 2).ToUpper();
+                return path.Substring(i - 1, 2).ToUpper();
             }
             return null;
         }
@@ -53,22 +53,21 @@ namespace RDCShell
         /// Returns null for null or empty input. Empty segments and entries without a drive letter
         /// are dropped: "c:;;e:\x;abc" gives ["C:", "E:"].
         /// </summary>
-        public ArrayList parse_drivers(string tmp)
+        public ArrayList parse_drivers(string drives)
         {
-            if (String.IsNullOrEmpty(tmp))
+            if (String.IsNullOrEmpty(drives))
             {
                 return null;
             }
             ArrayList list = new ArrayList();
-            char[] seperator = { ';' };
-            String[] ts = tmp.Split(seperator);
-            for (int i = 0; i < ts.Length; i++)
+            String[] entries = drives.Split(';');
+            for (int i = 0; i < entries.Length; i++)
             {
-                if (String.IsNullOrEmpty(ts[i]))
+                if (String.IsNullOrEmpty(entries[i]))
                 {
                     continue;
                 }
-                String driver = extract_driver_number(ts[i]);
+                String driver = extract_driver_number(entries[i]);
                 if (driver != null)
                 {
                     list.Add(driver);
@@ -81,13 +80,13 @@ namespace RDCShell
         /// Returns null for null or empty input, else the non-empty ';'-separated device instance ids,
         /// unchanged.
         /// </summary>
-        public ArrayList parse_devices(string tmp)
+        public ArrayList parse_devices(string devices)
         {
-            if (String.IsNullOrEmpty(tmp))
+            if (String.IsNullOrEmpty(devices))
             {
                 return null;
             }
-            return new ArrayList(tmp.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+            return new ArrayList(devices.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         /// <summary>
